@@ -88,7 +88,7 @@ namespace HeyShot {
       // Smaller images get more enlargement, for example height 60 gives x4 and a 40-pixel border.
       // The loop below lowers the scale until the longest side fits under the OCR maximum.
       int scale = src.Height < 80 ? 4 : src.Height < 250 ? 3 : 2;
-      while (scale > 1 && Math.Max(src.Width, src.Height) * scale + 40 > maxDim) scale--;
+      while (scale > 1 && (Math.Max(src.Width, src.Height) + 20) * scale > maxDim) scale--;
       int pad = 10 * scale;
       int nw = src.Width * scale, nh = src.Height * scale;
       var bmp = new Bitmap(nw + pad * 2, nh + pad * 2, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
